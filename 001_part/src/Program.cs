@@ -51,7 +51,7 @@ internal class AppWindow : Form {
         Size = new Size(540, 300);
 
         Resize += (s, e) => { Tell(); if (fullMode) Fit(); };
-        Init();
+        Load += (s, e) => Init();
     }
 
     // In full mode the page zoom follows the window width.
