@@ -1,9 +1,10 @@
 #!/bin/bash
-# Builds the app window, then runs each of its jobs under Mono as a user
-# would. Needs a display: xvfb-run -a bash tests/run.sh
+# Builds both programs, then runs each job of the app window and the setup
+# under Mono as a user would. Needs a display: xvfb-run -a bash tests/run.sh
 cd "$(dirname "$0")/.." || exit 1
-dotnet build 001_part/CircuitAnatomy.csproj -nologo -v q || exit 1
+dotnet build 002_part/CircuitAnatomySetup.csproj -nologo -v q || exit 1
 APP=001_part/bin/Debug/net48/CircuitAnatomy.exe
+SETUP=002_part/bin/Debug/net48/CircuitAnatomySetup.exe
 T=$(mktemp -d)
 trap 'kill $SERVER; rm -rf "$T"' EXIT
 
@@ -107,7 +108,32 @@ test_fallback() {
     return $r
 }
 
-for t in start state frame full_and_compact links storage_handoff fallback; do
+test_setup_quiet() {
+    TMPDIR="$T/tmp" PATH="$PWD/stubs:$PATH" timeout 60 mono "$SETUP" /quiet > "$T/setup" &&
+    [ "$(head -1 "$T/setup")" = "$T/tmp/CircuitAnatomySetup/Circuit Anatomy/install.cmd" ] &&
+    grep -qx CircuitAnatomy.exe "$T/setup" && [ ! -e "$T/tmp/CircuitAnatomySetup" ]
+}
+
+test_setup_cancel() {
+    TMPDIR="$T/tmp" PATH="$PWD/stubs:$PATH" timeout 60 mono "$SETUP" > "$T/setup" &
+    local pid=$!
+    box | grep -q "Install Circuit Anatomy for your Windows account?" && xdotool key Escape
+    wait $pid; [ $? = 1 ] && [ ! -e "$T/tmp/CircuitAnatomySetup" ] && [ ! -s "$T/setup" ]
+}
+
+# A payload with an entry that points outside the folder, and no install.cmd.
+test_setup_errors() {
+    mkdir -p "$T/bad/tmp" && cd "$T/bad" &&
+    python3 -c 'import zipfile; z = zipfile.ZipFile("app.zip", "w"); z.writestr("../escaped.txt", "x"); z.close()' &&
+    mcs -nologo -r:System.Windows.Forms.dll -r:System.IO.Compression.dll -resource:app.zip,app.zip \
+        -out:setup.exe "$OLDPWD/002_part/src/Circuit_Anatomy_Setup.cs" && cd "$OLDPWD" || return 1
+    TMPDIR="$T/bad/tmp" PATH="$PWD/stubs:$PATH" timeout 60 mono "$T/bad/setup.exe" /quiet 2> /dev/null &
+    local pid=$!
+    box | grep -q "The installer step returned code 1." && xdotool key Return
+    wait $pid; [ $? = 2 ] && [ ! -e "$T/bad/escaped.txt" ]
+}
+
+for t in start state frame full_and_compact links storage_handoff fallback setup_quiet setup_cancel setup_errors; do
     test_$t; result $t $?
 done
 echo "$passed passed, $failed failed"

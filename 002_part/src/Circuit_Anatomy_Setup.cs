@@ -70,7 +70,7 @@ static class Setup
                     if (Directory.Exists(temp)) Directory.Delete(temp, true);
                     Directory.CreateDirectory(temp);
 
-                    string rootTrim = temp.TrimEnd('\\') + "\\";
+                    string rootTrim = temp.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                     using (Stream res = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.zip"))
                     using (ZipArchive zip = new ZipArchive(res, ZipArchiveMode.Read))
