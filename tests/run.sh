@@ -123,10 +123,10 @@ test_setup_cancel() {
 
 # A payload with an entry that points outside the folder, and no install.cmd.
 test_setup_errors() {
-    mkdir -p "$T/bad/tmp" && cd "$T/bad" &&
+    mkdir -p "$T/bad/tmp" && (cd "$T/bad" &&
     python3 -c 'import zipfile; z = zipfile.ZipFile("app.zip", "w"); z.writestr("../escaped.txt", "x"); z.close()' &&
     mcs -nologo -r:System.Windows.Forms.dll -r:System.IO.Compression.dll -resource:app.zip,app.zip \
-        -out:setup.exe "$OLDPWD/002_part/src/Circuit_Anatomy_Setup.cs" && cd "$OLDPWD" || return 1
+        -out:setup.exe "$OLDPWD/002_part/src/Circuit_Anatomy_Setup.cs") || return 1
     TMPDIR="$T/bad/tmp" PATH="$PWD/stubs:$PATH" timeout 60 mono "$T/bad/setup.exe" /quiet 2> /dev/null &
     local pid=$!
     box | grep -q "The installer step returned code 1." && xdotool key Return
