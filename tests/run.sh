@@ -2,9 +2,9 @@
 # Builds both programs, then runs each job of the app window and the setup
 # under Mono as a user would. Needs a display: xvfb-run -a bash tests/run.sh
 cd "$(dirname "$0")/.." || exit 1
-dotnet build 002_part/CircuitAnatomySetup.csproj -nologo -v q || exit 1
-APP=001_part/bin/Debug/net48/CircuitAnatomy.exe
-SETUP=002_part/bin/Debug/net48/CircuitAnatomySetup.exe
+dotnet build CircuitAnatomySetup/CircuitAnatomySetup.csproj -nologo -v q || exit 1
+APP=CircuitAnatomy/bin/Debug/net48/CircuitAnatomy.exe
+SETUP=CircuitAnatomySetup/bin/Debug/net48/CircuitAnatomySetup.exe
 T=$(mktemp -d)
 trap 'kill $SERVER; rm -rf "$T"' EXIT
 
@@ -126,7 +126,7 @@ test_setup_errors() {
     mkdir -p "$T/bad/tmp" && (cd "$T/bad" &&
     python3 -c 'import zipfile; z = zipfile.ZipFile("app.zip", "w"); z.writestr("../escaped.txt", "x"); z.close()' &&
     mcs -nologo -r:System.Windows.Forms.dll -r:System.IO.Compression.dll -resource:app.zip,app.zip \
-        -out:setup.exe "$OLDPWD/002_part/src/Circuit_Anatomy_Setup.cs") || return 1
+        -out:setup.exe "$OLDPWD/CircuitAnatomySetup/src/Circuit_Anatomy_Setup.cs") || return 1
     TMPDIR="$T/bad/tmp" PATH="$PWD/stubs:$PATH" timeout 60 mono "$T/bad/setup.exe" /quiet 2> /dev/null &
     local pid=$!
     box | grep -q "The installer step returned code 1." && xdotool key Return
