@@ -18,7 +18,7 @@ internal static class Program {
 }
 
 internal class AppWindow : Form {
-    const int WM_NCLBUTTONDOWN = 161;
+    const int WM_NCLBUTTONDOWN = 0xA1;
     readonly WebView2 view;
     readonly string url;
     readonly bool windowedStart;
