@@ -70,7 +70,7 @@ static class Setup
                     if (Directory.Exists(temp)) Directory.Delete(temp, true);
                     Directory.CreateDirectory(temp);
 
-                    string rootTrim = temp.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    string root = temp.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                     using (Stream res = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.zip"))
                     using (ZipArchive zip = new ZipArchive(res, ZipArchiveMode.Read))
@@ -85,7 +85,7 @@ static class Setup
                             // Resolve the target path and skip anything that would
                             // escape the folder (zip slip).
                             string target = Path.GetFullPath(Path.Combine(temp, entry.FullName));
-                            if (!target.StartsWith(rootTrim, StringComparison.OrdinalIgnoreCase))
+                            if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                                 continue;
 
                             if (entry.FullName.EndsWith("/") || entry.FullName.EndsWith("\\"))
